@@ -60,37 +60,44 @@ public class Server : MonoBehaviour
                 // the next write then throws ObjectDisposedException, which clears it.
                 using (connectedTcpClient = tcpListener.AcceptTcpClient())
                 {
-                    using (NetworkStream stream = connectedTcpClient.GetStream())
+                    try
                     {
-                        int length;
-                        while ((length = stream.Read(bytes, 0, bytes.Length)) != 0)
+                        using (NetworkStream stream = connectedTcpClient.GetStream())
                         {
-                            var incommingData = new byte[length];
-                            Array.Copy(bytes, 0, incommingData, 0, length);
-                            // Each read is matched as a whole, so a command split across reads or
-                            // two commands sent together match nothing and leave movement
-                            // unchanged.
-                            string clientMessage = Encoding.ASCII.GetString(incommingData);
-                            Debug.Log("client message received as: " + clientMessage);
-                            if (clientMessage == "FORWARD")
+                            int length;
+                            while ((length = stream.Read(bytes, 0, bytes.Length)) != 0)
                             {
-                                agentMovement.FORWARD = 1;
-                                agentMovement.LEFT = 0;
-                                agentMovement.RIGHT = 0;
-                            }
-                            else if (clientMessage == "LEFT")
-                            {
-                                agentMovement.FORWARD = 0;
-                                agentMovement.LEFT = 1;
-                                agentMovement.RIGHT = 0;
-                            }
-                            else if (clientMessage == "RIGHT")
-                            {
-                                agentMovement.FORWARD = 0;
-                                agentMovement.LEFT = 0;
-                                agentMovement.RIGHT = 1;
+                                var incommingData = new byte[length];
+                                Array.Copy(bytes, 0, incommingData, 0, length);
+                                // Each read is matched as a whole, so a command split across reads or
+                                // two commands sent together match nothing and leave movement
+                                // unchanged.
+                                string clientMessage = Encoding.ASCII.GetString(incommingData);
+                                Debug.Log("client message received as: " + clientMessage);
+                                if (clientMessage == "FORWARD")
+                                {
+                                    agentMovement.FORWARD = 1;
+                                    agentMovement.LEFT = 0;
+                                    agentMovement.RIGHT = 0;
+                                }
+                                else if (clientMessage == "LEFT")
+                                {
+                                    agentMovement.FORWARD = 0;
+                                    agentMovement.LEFT = 1;
+                                    agentMovement.RIGHT = 0;
+                                }
+                                else if (clientMessage == "RIGHT")
+                                {
+                                    agentMovement.FORWARD = 0;
+                                    agentMovement.LEFT = 0;
+                                    agentMovement.RIGHT = 1;
+                                }
                             }
                         }
+                    }
+                    catch (System.IO.IOException)
+                    {
+                        // A client that resets the connection ends it as a close does.
                     }
                 }
             }

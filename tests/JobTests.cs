@@ -56,7 +56,7 @@ public class JobTests
         for (int i = 0; i < Math.Round(seconds / 0.02f); i++) Engine.RunFrame(0.02f);
     }
 
-    // Every message that has come so far; the client reads them all, so its close is a plain one.
+    // Every message that has come so far.
     static List<JsonElement> Messages(TcpClient client)
     {
         Thread.Sleep(100);
@@ -85,7 +85,6 @@ public class JobTests
         client.GetStream().Write(Encoding.ASCII.GetBytes("BACK"));
         Thread.Sleep(200);
         Assert.Equal((0, 0, 1), (movement.FORWARD, movement.LEFT, movement.RIGHT));
-        Messages(client);
     }
 
     [Fact]
@@ -127,5 +126,21 @@ public class JobTests
         Wait(() => { Engine.RunFrame(0.02f); return movement.FORWARD == 0; });
         using TcpClient next = Connect();
         Send(next, "LEFT", () => movement.LEFT == 1);
+    }
+
+    [Fact]
+    public void ResetWithTelemetryUnreadLetsTheNextClientDrive()
+    {
+        TcpClient first = Connect();
+        Send(first, "FORWARD", () => movement.FORWARD == 1);
+        Step(1.5f);
+        first.LingerState = new LingerOption(true, 0);
+        first.Client.Close();
+        Wait(() => { Engine.RunFrame(0.02f); return movement.FORWARD == 0; });
+        agent.transform.position = new Vector3(0, 0, 0);
+        using TcpClient next = Connect();
+        Send(next, "FORWARD", () => movement.FORWARD == 1);
+        Step(0.5f);
+        Assert.Equal(4, agent.transform.position.z, 3);
     }
 }
