@@ -97,10 +97,10 @@ namespace UnityEngine
             hitInfo = default;
             float length = Vector3.Distance(direction, default);
             float nearest = float.PositiveInfinity;
-            foreach (GameObject box in Engine.objects.Where(o => (layerMask & (1 << o.layer)) != 0))
+            float[] o = { origin.x, origin.y, origin.z }, d = { direction.x / length, direction.y / length, direction.z / length };
+            foreach (GameObject box in Engine.objects.Where(g => (layerMask & (1 << g.layer)) != 0))
             {
                 Transform t = box.transform;
-                float[] o = { origin.x, origin.y, origin.z }, d = { direction.x / length, direction.y / length, direction.z / length };
                 float[] c = { t.position.x, t.position.y, t.position.z }, h = { t.localScale.x / 2, t.localScale.y / 2, t.localScale.z / 2 };
                 float enter = float.NegativeInfinity, exit = float.PositiveInfinity;
                 bool outside = false;
