@@ -110,12 +110,12 @@ public class Server : MonoBehaviour
     
     private void SendMessage()
     {
-        SendUpdateMessage($"{{\"Distance\":{sensor.getDistance()},\"Status\":{sensor.getStatus()}, \"TraveledDistance\":{sensor.getTraveledDistance()}, \"PartialDistance\":{sensor.getPartialDistance()}}}");
+        SendUpdateMessage(FormattableString.Invariant($"{{\"Distance\":{sensor.getDistance()},\"Status\":{sensor.getStatus()}, \"TraveledDistance\":{sensor.getTraveledDistance()}, \"PartialDistance\":{sensor.getPartialDistance()}}}"));
     }
 
     private void SendMessage(int status)
     {
-        SendUpdateMessage($"{{\"Distance\":{sensor.getDistance()},\"Status\":{status}, \"TraveledDistance\":{sensor.getTraveledDistance()}, \"PartialDistance\":{sensor.getPartialDistance()}}}");
+        SendUpdateMessage(FormattableString.Invariant($"{{\"Distance\":{sensor.getDistance()},\"Status\":{status}, \"TraveledDistance\":{sensor.getTraveledDistance()}, \"PartialDistance\":{sensor.getPartialDistance()}}}"));
     }
 
     private void SendUpdateMessage(string serverMessage)
@@ -137,6 +137,10 @@ public class Server : MonoBehaviour
         catch (SocketException socketException)
         {
             Debug.Log("Socket exception: " + socketException);
+        }
+        catch (System.IO.IOException ioException)
+        {
+            Debug.Log("IO exception: " + ioException);
         }
         catch (System.ObjectDisposedException)
         {

@@ -90,6 +90,8 @@ public class JobTests
     [Fact]
     public void TelemetryFitsHowFarTheAgentWent()
     {
+        // A comma as the decimal separator must not reach the JSON.
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
         using TcpClient client = Connect();
         Send(client, "FORWARD", () => movement.FORWARD == 1);
         Step(1);
