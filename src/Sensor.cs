@@ -40,18 +40,16 @@ public class Sensor : MonoBehaviour
     {
         // Layer 8 is excluded from the ray so it does not hit objects on that layer; every other
         // layer can stop it.
-        int lm = 1 << 8;
-        lm = ~lm;
+        int layerMask = ~(1 << 8);
         RaycastHit hit;
         // The ray starts inside the object, so its scale is subtracted before calculating the distance.
-        if (Physics.Raycast(transform.position, transform.TransformDirection(Vector3.forward), out hit, Mathf.Infinity, lm))
+        if (Physics.Raycast(transform.position, transform.TransformDirection(Vector3.forward), out hit, Mathf.Infinity, layerMask))
         {
             Debug.DrawRay(transform.position, transform.TransformDirection(Vector3.forward) * hit.distance, Color.yellow);
 
             // Hit distance is measured from the object's centre, so the local y scale is taken
             // off; a hit at 3.5 with scale 0.5 reports 3.0, and zero or below counts as a crash.
-            float distance = hit.distance - transform.localScale.y;
-            return distance;
+            return hit.distance - transform.localScale.y;
         }
         else
         {
@@ -99,8 +97,7 @@ public class Sensor : MonoBehaviour
     /// </summary>
     public float getPartialDistance()
     {
-        float partialDistance;
-        partialDistance = Vector3.Distance(tempPosition, agent.transform.position);
+        float partialDistance = Vector3.Distance(tempPosition, agent.transform.position);
         tempPosition = agent.transform.position;
         return partialDistance;
     }
