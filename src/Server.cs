@@ -26,7 +26,7 @@ public class Server : MonoBehaviour
         agentMovement = agent.GetComponent<Movement>();
 
         // Start TcpServer background thread 		
-        tcpListenerThread = new Thread(new ThreadStart(ListenForIncommingRequests));
+        tcpListenerThread = new Thread(new ThreadStart(ListenForIncomingRequests));
         tcpListenerThread.IsBackground = true;
         tcpListenerThread.Start();
 
@@ -44,7 +44,7 @@ public class Server : MonoBehaviour
         }
     }
 
-    private void ListenForIncommingRequests()
+    private void ListenForIncomingRequests()
     {
         try
         {
@@ -67,12 +67,12 @@ public class Server : MonoBehaviour
                             int length;
                             while ((length = stream.Read(bytes, 0, bytes.Length)) != 0)
                             {
-                                var incommingData = new byte[length];
-                                Array.Copy(bytes, 0, incommingData, 0, length);
+                                var incomingData = new byte[length];
+                                Array.Copy(bytes, 0, incomingData, 0, length);
                                 // Each read is matched as a whole, so a command split across reads or
                                 // two commands sent together match nothing and leave movement
                                 // unchanged.
-                                string clientMessage = Encoding.ASCII.GetString(incommingData);
+                                string clientMessage = Encoding.ASCII.GetString(incomingData);
                                 Debug.Log("client message received as: " + clientMessage);
                                 if (clientMessage == "FORWARD")
                                 {
